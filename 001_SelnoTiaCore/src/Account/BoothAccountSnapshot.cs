@@ -1,0 +1,31 @@
+using System;
+
+namespace SelnoTia.Core.Account;
+
+/// <summary>Собранное состояние аккаунта.</summary>
+public sealed record BoothAccountSnapshot
+{
+    /// <summary>Ключ устройства.</summary>
+    public string DeviceToken { get; init; } = "";
+    /// <summary>
+    /// Init-only, so a changed balance needs a new snapshot, for example through a with expression.
+    /// </summary>
+    public int Tokens { get; init; }
+    public bool SubscriptionActive { get; init; }
+    public string PlanName { get; init; } = "";
+    /// <summary>
+    /// Null when no end date was set.
+    /// </summary>
+    public DateTime? SubscriptionEndsAt { get; init; }
+    public string Email { get; init; } = "";
+    /// <summary>fal.ai-ключ.</summary>
+    public string FalKey { get; init; } = "";
+    /// <summary>Лицензия подписки.</summary>
+    public string License { get; init; } = "";
+    /// <summary>
+    /// Signature kept beside License; both default to empty rather than null.
+    /// </summary>
+    public string LicenseSig { get; init; } = "";
+    /// <summary>Welcome-запас токенов.</summary>
+    public int WelcomeTokens { get; init; }
+}
