@@ -681,7 +681,7 @@ public partial class MainWindow : Window
         or BoothPhase.Processing
         or BoothPhase.Reviewing
         or BoothPhase.ChoosingPrompt
-        or BoothPhase.AiWorking;
+        or BoothPhase.AiFinishing;
 
     private void UpdateTapOverlay()
     {
@@ -927,7 +927,7 @@ public partial class MainWindow : Window
                     BindPromptList();
                 }
                 break;
-            case BoothPhase.AiWorking:
+            case BoothPhase.AiFinishing:
                 AiLab.Visibility = Visibility.Visible;
                 AiLab.Show(_vm.AiLabImages, _vm.AiStatusText, _vm.AiWaitStartedUtc, _vm.AiPredictedSeconds);
                 break;

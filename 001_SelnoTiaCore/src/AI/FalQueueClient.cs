@@ -533,6 +533,8 @@ public sealed partial class FalQueueClient
 
     private sealed partial class TransientHttpException : Exception
     {
+        public TransientHttpException(int status) : base($"HTTP {status}") => Status = status;
+
         public int Status { get; }
     }
 

@@ -35,12 +35,12 @@ public static class TemplateRenderer
             for (var row = 0; row < g.Rows; row++)
             {
                 var y = g.PhotoY + row * (g.CellH + g.Gap);
-                var leftDest = Inset(new SKRect(g.PhotoX, y, g.PhotoX + g.CellW, y + g.CellH), template.PaperCutStripInsetPx);
+                var leftDest = Inset(new SKRect(g.PhotoX, y, g.PhotoX + g.CellW, y + g.CellH), (float)template.PaperCutStripInsetPx);
                 var rightDest = Inset(new SKRect(
                     g.PhotoX + g.CellW + g.CutGap,
                     y,
                     g.PhotoX + g.CellW + g.CutGap + g.CellW,
-                    y + g.CellH), template.PaperCutStripInsetPx);
+                    y + g.CellH), (float)template.PaperCutStripInsetPx);
 
                 // Grid cells are reused from the last entry when there are fewer cells than rows.
                 // A false return means the shots ran out, so the remaining rows stay as
@@ -61,8 +61,8 @@ public static class TemplateRenderer
             for (var col = 0; col < g.Cols; col++)
             {
                 var x = g.PhotoX + col * (g.CellW + g.Gap);
-                var topDest = Inset(new SKRect(x, g.PhotoY, x + g.CellW, g.PhotoY + g.CellH), template.PaperCutStripInsetPx);
-                var bottomDest = Inset(new SKRect(x, g.PhotoY + g.CellH + g.CutGap, x + g.CellW, g.PhotoY + g.CellH + g.CutGap + g.CellH), template.PaperCutStripInsetPx);
+                var topDest = Inset(new SKRect(x, g.PhotoY, x + g.CellW, g.PhotoY + g.CellH), (float)template.PaperCutStripInsetPx);
+                var bottomDest = Inset(new SKRect(x, g.PhotoY + g.CellH + g.CutGap, x + g.CellW, g.PhotoY + g.CellH + g.CutGap + g.CellH), (float)template.PaperCutStripInsetPx);
 
                 if (!DrawCell(canvas, template, template.GridCells[Math.Min(col, template.GridCells.Count - 1)], shotJpegs, ref shotIndex, topDest))
                 {

@@ -20,5 +20,5 @@ public sealed record BoothPhaseState(
     /// Single shared instance is reusable because a record with init-only properties cannot be
     /// mutated; all optional fields stay null.
     /// </summary>
-    public static BoothPhaseState AttractState { get; } = new(BoothPhase.Attract);
+    public static BoothPhaseState AttractState { get; } = new(BoothPhase.Idle);
 }

@@ -137,7 +137,7 @@ public sealed partial class BoothSessionController
             bool aiFirst = !AI.IsAIOnlyMode && SessionSettings.ClassicModeEnabled && SessionSettings.AiModeEnabled;
             if (aiFirst)
             {
-                SetPhase(new BoothPhaseState(BoothPhase.ChooseMode));
+                SetPhase(new BoothPhaseState(BoothPhase.ChoosingMode));
                 return;
             }
 
@@ -163,12 +163,12 @@ public sealed partial class BoothSessionController
         {
             // On cancellation the screen returns to mode choice unless it is already on a resting
             // screen.
-            if (CurrentPhase.Phase != BoothPhase.ChooseMode && CurrentPhase.Phase != BoothPhase.Attract)
+            if (CurrentPhase.Phase != BoothPhase.ChoosingMode && CurrentPhase.Phase != BoothPhase.Idle)
                 ReturnToModeChoice();
         }
         catch (Exception ex)
         {
-            SetPhase(new BoothPhaseState(BoothPhase.Error, Message: ex.Message));
+            SetPhase(new BoothPhaseState(BoothPhase.Error, ErrorMessage: ex.Message));
             if (Sounds.IsEnabled)
                 await PlaySafeAsync(() => Sounds.PlayErrorAsync()).ConfigureAwait(false);
         }
@@ -177,7 +177,7 @@ public sealed partial class BoothSessionController
     private void ReturnToModeChoice()
     {
         if (!AI.IsAIOnlyMode && SessionSettings.ClassicModeEnabled && SessionSettings.AiModeEnabled)
-            SetPhase(new BoothPhaseState(BoothPhase.ChooseMode));
+            SetPhase(new BoothPhaseState(BoothPhase.ChoosingMode));
         else
             ResetToAttract();
     }
@@ -289,7 +289,7 @@ public sealed partial class BoothSessionController
         if (visible.Count == 1)
             return visible[0].Prompt;
 
-        SetPhase(new BoothPhaseState(BoothPhase.AiPromptSelection, PhotoIndex: index + 1, PhotoTotal: total));
+        SetPhase(new BoothPhaseState(BoothPhase.ChoosingPrompt, ShotIndex: index + 1, ShotTotal: total));
         _promptTcs = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Cancellation resolves the wait with null, the same result as the operator cancelling
         // prompt choice.
@@ -366,7 +366,7 @@ public sealed partial class BoothSessionController
                     var queue = new FalQueueClient(AI.FalApiKey, AI.FalModelId);
                     remote = await queue.RunImageEditAsync(
                             uploadReady, prompt, Template, Progress, ct,
-                            onFiredToFal: () =>
+                            onAccepted: () =>
                             {
                                 ReleaseAiShotSlot();
                                 return Task.CompletedTask;
@@ -525,20 +525,20 @@ public sealed partial class BoothSessionController
     {
         Task<byte[]>? captureTask = null;
         var countdown = await _countdown.RunAsync(Timing, Camera, Sounds,
-            tick: tick =>
+            onTickAsync: tick =>
             {
                 SetPhase(new BoothPhaseState(BoothPhase.Countdown, tick, index + 1, total));
                 return Task.CompletedTask;
             },
-            isRunning: () => _sessionCts?.IsCancellationRequested == false,
-            onFire: () => captureTask = Camera.CapturePhotoAsync(ct),
-            ct: ct).ConfigureAwait(false);
+            isActive: () => _sessionCts?.IsCancellationRequested == false,
+            onCommandSent: () => captureTask = Camera.CapturePhotoAsync(ct),
+            cancellationToken: ct).ConfigureAwait(false);
         if (!countdown.Completed)
         {
             return false;
         }
 
-        SetPhase(new BoothPhaseState(BoothPhase.Shooting, PhotoIndex: index + 1, PhotoTotal: total));
+        SetPhase(new BoothPhaseState(BoothPhase.Processing, ShotIndex: index + 1, ShotTotal: total));
         if (Sounds.IsEnabled)
             _ = PlaySafeAsync(() => Sounds.PlayShutterAsync());
 
@@ -560,9 +560,9 @@ public sealed partial class BoothSessionController
         _pendingReviewShot = raw;
         ReviewImageChanged?.Invoke(raw);
         SetPhase(new BoothPhaseState(
-            BoothPhase.Review,
-            PhotoIndex: index + 1,
-            PhotoTotal: total));
+            BoothPhase.Reviewing,
+            ShotIndex: index + 1,
+            ShotTotal: total));
         return true;
     }
 

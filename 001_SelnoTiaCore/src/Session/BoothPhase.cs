@@ -1,0 +1,14 @@
+namespace SelnoTia.Core.Session;
+
+public enum BoothPhase
+{
+    Idle,
+    ChoosingMode,
+    ChoosingPrompt,
+    Countdown,
+    Processing,
+    Reviewing,
+    AiFinishing,
+    Preview,
+    Error,
+}
