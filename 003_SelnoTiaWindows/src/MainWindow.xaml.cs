@@ -964,7 +964,7 @@ public partial class MainWindow : Window
             case BoothPhase.Error:
                 ErrorPanel.Visibility = Visibility.Visible;
                 ErrorText.Text = _vm.Phase.ErrorMessage ?? "Nieznany błąd";
-                ReconnectCameraButton.Visibility = _vm.Camera.Kind is CameraBackendKind.Canon or CameraBackendKind.DigiCamControl
+                ReconnectCameraButton.Visibility = _vm.Camera.Kind is CameraBackendKind.CanonSdk or CameraBackendKind.DigiCamControl
                     ? Visibility.Visible
                     : Visibility.Collapsed;
                 ReconnectCameraButton.IsEnabled = true;

@@ -28,9 +28,10 @@ public static class StubHost
     internal static void UseTemporaryHome()
     {
         var home = Path.Combine(Path.GetTempPath(), "selnotia-tests-" + Environment.ProcessId);
-        Directory.CreateDirectory(home);
+        // The folders must exist: a missing one makes GetFolderPath answer "" (the working folder).
         Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, ".local", "share")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
+        Directory.CreateDirectory(Path.Combine(home, "Documents"));
     }
 }

@@ -1,0 +1,50 @@
+using SelnoTia.Audio;
+using SelnoTia.Core.Data;
+using SelnoTia.Core.Models;
+using SelnoTia.Core.Session;
+using SelnoTia.Stubs.Camera;
+
+namespace SelnoTia.Tests;
+
+public class SessionTests
+{
+    [Fact]
+    public async Task ClassicSessionShootsReviewsComposesAndArchives()
+    {
+        var archive = Directory.CreateTempSubdirectory().FullName;
+        var config = BoothConfiguration.CreateDefault();
+        config.Timing.CountdownSeconds = 1;
+        config.Session.SessionShotCount = 2;
+        config.Session.AiModeEnabled = false;
+        config.Operational.ArchiveFolder = archive;
+        config.Operational.QrShareEnabled = false;
+        config.Normalize();
+        var controller = new BoothSessionController(new StandInCamera(CameraBackendKind.CanonSdk), new BoothSoundService());
+        controller.SyncFrom(config);
+        var phases = new List<BoothPhase>();
+        SessionPhotoArchive.SavedSession? saved = null;
+        controller.SessionArchived += (s, _) => saved = s;
+        int reviews = 0;
+        controller.PhaseChanged += state =>
+        {
+            phases.Add(state.Phase);
+            if (state.Phase != BoothPhase.Reviewing) return;
+            // The guest taps a moment after the shot shows: the first is retaken once, then each
+            // shot is accepted.
+            bool retake = ++reviews == 1;
+            _ = Task.Delay(200).ContinueWith(_ =>
+            {
+                if (retake) controller.RetakeReview(); else controller.AcceptReview();
+            });
+        };
+
+        await controller.BeginFromStartScreenAsync();
+
+        Assert.Equal(BoothPhase.Preview, controller.CurrentPhase.Phase);
+        Assert.Equal(3, reviews);
+        Assert.Contains(BoothPhase.Countdown, phases);
+        Assert.NotNull(controller.ComposedImage);
+        Assert.NotNull(saved);
+        Assert.All(saved!.ShareFiles, f => Assert.True(File.Exists(f)));
+    }
+}
