@@ -9,8 +9,8 @@ public sealed class PhotoTemplate
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; } = "Poziom 1";
 
-    public int CanvasWidth { get; set; } = 1200;
-    public int CanvasHeight { get; set; } = 1800;
+    public int CanvasWidth { get; set; } = 1800;
+    public int CanvasHeight { get; set; } = 1200;
     public CodableColor BackgroundColor { get; set; } = CodableColor.White;
 
     public StripLayout StripLayout { get; set; } = new();
@@ -43,8 +43,8 @@ public sealed class PhotoTemplate
     public List<TemplateGridCell> GridCells { get; set; } = new();
 
     /// <summary>
-    /// Canvas values are stored landscape-first; portrait swaps them, so 1200x1800 renders 1800
-    /// wide and 1200 high.
+    /// Canvas values are stored landscape-first; portrait swaps them, so 1800x1200 renders 1200
+    /// wide and 1800 high.
     /// </summary>
     public int RenderWidth
     {
