@@ -1,4 +1,5 @@
 using SelnoTia.Audio;
+using SelnoTia.Cameras.DigiCamControl;
 using SelnoTia.Core.Data;
 using SelnoTia.Core.Models;
 using SelnoTia.Core.Session;
@@ -46,5 +47,22 @@ public class SessionTests
         Assert.NotNull(controller.ComposedImage);
         Assert.NotNull(saved);
         Assert.All(saved!.ShareFiles, f => Assert.True(File.Exists(f)));
+    }
+
+    [Fact]
+    public async Task SessionWithoutDigiCamControlEndsOnErrorWithItsMessage()
+    {
+        var config = BoothConfiguration.CreateDefault();
+        config.Camera.Backend = CameraBackendKind.DigiCamControl;
+        config.Camera.DigiCamControlBaseUrl = "http://127.0.0.1:" + CameraTests.ClosedPort();
+        var controller = new BoothSessionController(new DigiCamControlCamera(config.Camera), new BoothSoundService());
+        controller.SyncFrom(config);
+
+        // Here digiCamControl is not installed, so the host must give up at once instead of waiting.
+        await controller.BeginFromStartScreenAsync().WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Equal(BoothPhase.Error, controller.CurrentPhase.Phase);
+        Assert.StartsWith("digiCamControl nie odpowiada pod adresem " + config.Camera.DigiCamControlBaseUrl,
+            controller.CurrentPhase.ErrorMessage);
     }
 }
