@@ -10,6 +10,9 @@ public static class StubServer
     public static WebApplication Build(string[] args)
     {
         var app = WebApplication.CreateBuilder(args).Build();
+        ShareWorkerStub.Map(app);
+        QuizScreenStub.Map(app);
+        UpdateSiteStub.Map(app);
         return app;
     }
 }

@@ -23,13 +23,16 @@ public static class BoothUpdateClient
 
     public static BoothUpdateOffer? Available { get; private set; }
 
+    /// <summary>The update site; the check goes here and downloads must stay on it.</summary>
+    public static string UpdateHost { get; set; } = "https://updates.booth.example";
+
     public static async Task<BoothUpdateOffer?> CheckAsync(Version current, CancellationToken ct = default)
     {
         // Cleared first so a failed or negative check leaves no stale offer from an earlier call.
         Available = null;
         // The millisecond timestamp makes each URL unique, which together with the no-cache header
         // keeps proxies from serving an old answer.
-        var url = "https://updates.booth.example/api/booth/update?_=" +
+        var url = UpdateHost + "/api/booth/update?_=" +
                   DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
@@ -51,7 +54,7 @@ public static class BoothUpdateClient
         var downloadUrl = dto.Url?.Trim() ?? "";
         // The download link must stay on the update host; any other or missing URL is rejected
         // before an offer is stored.
-        if (!downloadUrl.StartsWith("https://updates.booth.example/", StringComparison.OrdinalIgnoreCase))
+        if (!downloadUrl.StartsWith(UpdateHost + "/", StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
