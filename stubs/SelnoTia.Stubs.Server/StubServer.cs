@@ -11,6 +11,9 @@ public static class StubServer
     {
         var app = WebApplication.CreateBuilder(args).Build();
         DigiCamControlStub.Map(app);
+        ShareWorkerStub.Map(app);
+        QuizScreenStub.Map(app);
+        UpdateSiteStub.Map(app);
         return app;
     }
 }
