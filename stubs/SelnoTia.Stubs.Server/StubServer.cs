@@ -10,6 +10,7 @@ public static class StubServer
     public static WebApplication Build(string[] args)
     {
         var app = WebApplication.CreateBuilder(args).Build();
+        AccountSiteStub.Map(app);
         return app;
     }
 }

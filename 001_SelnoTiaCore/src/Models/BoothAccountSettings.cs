@@ -2,7 +2,7 @@ namespace SelnoTia.Core.Models;
 
 public sealed class BoothAccountSettings
 {
-    public const string OfficialSite = "https://booth-shop.example";
+    public static string OfficialSite { get; set; } = "https://booth-shop.example";
 
     public string BoothId { get; set; } = "";
     public string Email { get; set; } = "";
@@ -52,6 +52,8 @@ public sealed class BoothAccountSettings
     public string UpdateUrl() => $"{OfficialSite}/api/booth/update";
     public string SpendUrl() => $"{OfficialSite}/api/booth/spend";
     public string PromoUrl() => $"{OfficialSite}/api/booth/promo";
+    public string GoogleStartUrl(string state) => $"{OfficialSite}/api/booth/google/start?state={Uri.EscapeDataString(state)}&booth={Uri.EscapeDataString(BoothId)}";
+    public static string GooglePollUrl(string state) => $"{OfficialSite}/api/booth/google/poll?state={Uri.EscapeDataString(state)}";
     /// <summary>Strona płatności żetonów: zakup jest przypisany do fotobudki.</summary>
     public string BuyTokensUrl() => $"{OfficialSite}/kup/tokeny?booth={Uri.EscapeDataString(BoothId)}";
     /// <summary>Strona płatności abonamentu: płatność i przypisanie do fotobudki.</summary>
