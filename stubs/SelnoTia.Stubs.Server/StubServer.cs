@@ -14,6 +14,7 @@ public static class StubServer
         ShareWorkerStub.Map(app);
         QuizScreenStub.Map(app);
         UpdateSiteStub.Map(app);
+        AccountSiteStub.Map(app);
         return app;
     }
 }
