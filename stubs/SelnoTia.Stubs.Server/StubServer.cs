@@ -10,6 +10,8 @@ public static class StubServer
     public static WebApplication Build(string[] args)
     {
         var app = WebApplication.CreateBuilder(args).Build();
+        AiProxyStub.Map(app);
+        FalStub.Map(app);
         return app;
     }
 }

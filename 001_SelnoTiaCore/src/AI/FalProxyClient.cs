@@ -16,7 +16,7 @@ public sealed class FalImageEditResult
 /// <summary>Zleca obróbkę zdjęcia przez pośrednika AI i pobiera gotowy wynik z jego kolejki.</summary>
 public sealed class FalProxyClient
 {
-    public const string BaseUrl = "https://fal-proxy.example";
+    public static string BaseUrl { get; set; } = "https://fal-proxy.example";
 
     /// <summary>
     /// One shared static client is used for all requests. Its 120-second timeout applies to each

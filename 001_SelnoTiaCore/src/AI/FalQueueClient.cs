@@ -13,7 +13,11 @@ public sealed partial class FalQueueClient
 {
     public const int TransientNetworkGraceSeconds = 300;
 
-    private const string FalCdnInitiateUrl = "https://rest.fal.ai/storage/upload/initiate?storage_type=fal-cdn-v3";
+    public static string FalRestHost { get; set; } = "https://rest.fal.ai";
+    public static string FalQueueHost { get; set; } = "https://queue.fal.run";
+    public static string FalApiHost { get; set; } = "https://api.fal.ai";
+
+    private static string FalCdnInitiateUrl => FalRestHost + "/storage/upload/initiate?storage_type=fal-cdn-v3";
 
     private readonly string _apiKey;
     private readonly string _modelId;
@@ -111,7 +115,7 @@ public sealed partial class FalQueueClient
         CancellationToken ct)
     {
         string modelId = BoothFalEditModels.FalModelId(editModel);
-        using var submitReq = new HttpRequestMessage(HttpMethod.Post, $"https://queue.fal.run/{modelId}")
+        using var submitReq = new HttpRequestMessage(HttpMethod.Post, $"{FalQueueHost}/{modelId}")
         {
             Content = new StringContent(submitJson, System.Text.Encoding.UTF8, "application/json")
         };
@@ -548,7 +552,7 @@ public sealed partial class FalQueueClient
 
     private static async Task<AccountCredits?> FetchAccountCreditsAsync(string apiKey, CancellationToken ct)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Get, "https://api.fal.ai/v1/account/billing?expand=credits");
+        using var req = new HttpRequestMessage(HttpMethod.Get, FalApiHost + "/v1/account/billing?expand=credits");
         req.Headers.Authorization = new AuthenticationHeaderValue("Key", apiKey);
         using HttpResponseMessage resp = await QuickClient.SendAsync(req, ct).ConfigureAwait(false);
         // Any non-success answer returns null, so preflight moves on to the spend-lock probe and
@@ -629,7 +633,7 @@ public sealed partial class FalQueueClient
 
     private static async Task<bool> VerifyApiKeyAccessAsync(string apiKey, CancellationToken ct)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Get, "https://api.fal.ai/v1/models?limit=1");
+        using var req = new HttpRequestMessage(HttpMethod.Get, FalApiHost + "/v1/models?limit=1");
         req.Headers.Authorization = new AuthenticationHeaderValue("Key", apiKey);
         using HttpResponseMessage resp = await QuickClient.SendAsync(req, ct).ConfigureAwait(false);
         return resp.IsSuccessStatusCode;

@@ -653,7 +653,7 @@ public sealed partial class BoothSessionController
         string m = message.ToLowerInvariant();
         return m.Contains("timeout") || m.Contains("timed out") || m.Contains("upłynął")
             || m.Contains("nazwa hosta") || m.Contains("name or service")
-            || m.Contains("sieci") || m.Contains("network") || m.Contains("connection")
+            || m.Contains("sieci") || m.Contains("internet") || m.Contains("network") || m.Contains("connection")
             || m.Contains("połączen") || m.Contains("unreachable") || m.Contains("no such host")
             || m.Contains("offline") || m.Contains("canceled") || m.Contains("anulow")
             || m.Contains("sending the request");
