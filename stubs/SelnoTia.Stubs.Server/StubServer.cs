@@ -9,12 +9,17 @@ public static class StubServer
     /// <summary>Builds the app; pass --urls http://127.0.0.1:0 for a free port.</summary>
     public static WebApplication Build(string[] args)
     {
-        var app = WebApplication.CreateBuilder(args).Build();
+        var builder = WebApplication.CreateBuilder(args);
+        // Request lines of every poll would drown the test output.
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var app = builder.Build();
         DigiCamControlStub.Map(app);
         ShareWorkerStub.Map(app);
         QuizScreenStub.Map(app);
         UpdateSiteStub.Map(app);
         AccountSiteStub.Map(app);
+        AiProxyStub.Map(app);
+        FalStub.Map(app);
         return app;
     }
 }
