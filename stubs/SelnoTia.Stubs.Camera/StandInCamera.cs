@@ -28,7 +28,7 @@ public sealed class StandInCamera(CameraBackendKind kind) : ICameraBackend
             // About ten frames a second, like a camera's live view over USB.
             while (!cts.IsCancellationRequested)
             {
-                LiveViewFrame?.Invoke(Draw(640, 426, "LIVE " + DateTime.Now.ToString("HH:mm:ss.f")));
+                LiveViewFrame?.Invoke(Draw(640, 426, Kind + " LIVE " + DateTime.Now.ToString("HH:mm:ss.f"), _shots));
                 try { await Task.Delay(100, cts.Token).ConfigureAwait(false); }
                 catch (OperationCanceledException) { break; }
             }
@@ -49,26 +49,27 @@ public sealed class StandInCamera(CameraBackendKind kind) : ICameraBackend
     {
         ct.ThrowIfCancellationRequested();
         int shot = Interlocked.Increment(ref _shots);
-        return Task.FromResult(Draw(1800, 1200, $"#{shot} {DateTime.Now:HH:mm:ss.fff}"));
+        return Task.FromResult(Draw(1800, 1200, $"{Kind} #{shot} {DateTime.Now:HH:mm:ss.fff}", shot));
     }
 
     public void Dispose() => ParkLiveViewAsync();
 
-    private byte[] Draw(int width, int height, string text)
+    /// <summary>A drawn photo; the digiCamControl stand-in draws its frames with it too.</summary>
+    public static byte[] Draw(int width, int height, string text, int hue)
     {
         using var surface = SKSurface.Create(new SKImageInfo(width, height));
         var canvas = surface.Canvas;
         // A fine checkerboard gives the booth's sharpness check edges to find; the hue moves
         // with each shot so two photos differ in colour as well as in text.
-        canvas.Clear(SKColor.FromHsv(_shots * 47 % 360, 35, 80));
-        using var dark = new SKPaint { Color = SKColor.FromHsv(_shots * 47 % 360, 50, 10) };
+        canvas.Clear(SKColor.FromHsv(hue * 47 % 360, 35, 80));
+        using var dark = new SKPaint { Color = SKColor.FromHsv(hue * 47 % 360, 50, 10) };
         int cell = Math.Max(4, width / 36);
         for (int y = 0; y < height; y += cell)
             for (int x = (y / cell % 2) * cell; x < width; x += 2 * cell)
                 canvas.DrawRect(x, y, cell, cell, dark);
         using var font = new SKFont(SKTypeface.Default, height / 8f);
         using var paint = new SKPaint { Color = SKColors.White, IsAntialias = true };
-        canvas.DrawText(Kind + " " + text, width / 20f, height / 2f, SKTextAlign.Left, font, paint);
+        canvas.DrawText(text, width / 20f, height / 2f, SKTextAlign.Left, font, paint);
         using var image = surface.Snapshot();
         using var data = image.Encode(SKEncodedImageFormat.Jpeg, 90);
         return data.ToArray();

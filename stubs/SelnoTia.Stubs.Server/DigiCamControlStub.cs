@@ -2,7 +2,7 @@
 // the single-line and window commands the booth sends, live-view frames and captured files, all
 // drawn here. Not digiCamControl.
 using System.Collections.Concurrent;
-using SkiaSharp;
+using SelnoTia.Stubs.Camera;
 
 namespace SelnoTia.Stubs.Server;
 
@@ -37,7 +37,7 @@ public static class DigiCamControlStub
                 case "capture" or "capturenoaf":
                     int shot = Interlocked.Increment(ref _shots);
                     var name = $"DSC_{shot:0000}.jpg";
-                    Files[name] = Draw(1800, 1200, $"#{shot} ISO {Iso} {DateTime.Now:HH:mm:ss.fff}", shot);
+                    Files[name] = StandInCamera.Draw(1800, 1200, $"digiCamControl #{shot} ISO {Iso} {DateTime.Now:HH:mm:ss.fff}", shot);
                     LastCaptureFocused = slc == "capture";
                     LastCaptured = name;
                     return Results.Text("OK");
@@ -46,28 +46,9 @@ public static class DigiCamControlStub
         });
         // The program only refreshes the frame while its live-view window is open.
         app.MapGet("/liveview.jpg", () => LiveViewShown
-            ? Results.Bytes(Draw(640, 426, "LIVE " + DateTime.Now.ToString("HH:mm:ss.f"), _shots), "image/jpeg")
+            ? Results.Bytes(StandInCamera.Draw(640, 426, "digiCamControl LIVE " + DateTime.Now.ToString("HH:mm:ss.f"), _shots), "image/jpeg")
             : Results.NotFound());
         app.MapGet("/image/{name}", (string name) =>
             Files.TryGetValue(name, out var jpeg) ? Results.Bytes(jpeg, "image/jpeg") : Results.NotFound());
-    }
-
-    private static byte[] Draw(int width, int height, string text, int hue)
-    {
-        using var surface = SKSurface.Create(new SKImageInfo(width, height));
-        var canvas = surface.Canvas;
-        // A fine checkerboard gives the booth's sharpness check edges to find.
-        canvas.Clear(SKColor.FromHsv(hue * 53 % 360, 30, 85));
-        using var dark = new SKPaint { Color = SKColor.FromHsv(hue * 53 % 360, 60, 15) };
-        int cell = Math.Max(4, width / 40);
-        for (int y = 0; y < height; y += cell)
-            for (int x = (y / cell % 2) * cell; x < width; x += 2 * cell)
-                canvas.DrawRect(x, y, cell, cell, dark);
-        using var font = new SKFont(SKTypeface.Default, height / 9f);
-        using var paint = new SKPaint { Color = SKColors.White, IsAntialias = true };
-        canvas.DrawText("digiCamControl " + text, width / 24f, height / 2f, SKTextAlign.Left, font, paint);
-        using var image = surface.Snapshot();
-        using var data = image.Encode(SKEncodedImageFormat.Jpeg, 90);
-        return data.ToArray();
     }
 }
