@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         SelnoTia.Windows.Controls.TouchKeyboard.Attach(this);
         SelnoTia.Windows.Controls.TouchKeyboard.SetEnabled(
             _configStore.Configuration.Operational.OnScreenKeyboard);
-        TouchKiosk.PrepareElement(AttractPanel, trackPress: false);
+        TouchKiosk.PrepareElement(AttractPanel, focusable: false);
         WirePreviewToolbarButtons();
         BoothKioskLock.Apply(_configStore.Configuration.Security, this);
         _vm.SetCaptureViewport(ActualWidth, ActualHeight);

@@ -25,7 +25,7 @@ public sealed class StylePickCard : Border
     private bool _tracking;
     private bool _loaded;
 
-    public StylePickCard(PromptPickerItem item, string imagePath, Action<PromptPickerItem> pick)
+    public StylePickCard(PromptPickerItem item, string? imagePath, Action<PromptPickerItem> pick)
     {
         Item = item;
         ImagePath = imagePath;
@@ -132,7 +132,7 @@ public sealed class StylePickCard : Border
     }
 
     public PromptPickerItem Item { get; }
-    public string ImagePath { get; }
+    public string? ImagePath { get; }
 
     /// <summary>
     /// Needs Width set first; a width of 320 gives a height of 180.
