@@ -1,4 +1,5 @@
 using System.Windows;
+using SelnoTia.Windows.Controls;
 using SelnoTia.Windows.UI;
 
 namespace SelnoTia.Windows.Settings;
@@ -11,6 +12,7 @@ public partial class PinDialog : Window
     {
         InitializeComponent();
         TouchKiosk.ConfigureWindow(this);
+        TouchKeyboard.Attach(this);
         PromptText.Text = prompt;
         PinBox.Focus();
     }
