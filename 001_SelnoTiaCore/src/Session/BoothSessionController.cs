@@ -108,6 +108,8 @@ public sealed partial class BoothSessionController
     public byte[]? ComposedImage => _composed;
     private byte[]? _composed;
     private SessionPhotoArchive.ShareReservation? _shareSlot;
+    /// <summary>The running session's reserved file names; the app names its share job after them.</summary>
+    public SessionPhotoArchive.ShareReservation? ShareSlot => _shareSlot;
 
     public void SetPhase(BoothPhaseState state)
     {
