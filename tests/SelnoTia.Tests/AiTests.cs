@@ -20,7 +20,7 @@ public class AiTests
         FalProxyClient.BaseUrl = StubHost.BaseUrl;
         var booth = new SignedInBooth();
 
-        await booth.Controller.BeginFromStartScreenAsync();
+        await booth.Controller.BeginFromStartScreenAsync().WaitAsync(TimeSpan.FromMinutes(1));
 
         Assert.Equal(BoothPhase.Preview, booth.Controller.CurrentPhase.Phase);
         Assert.True(booth.Controller.IsAiSession);
@@ -45,7 +45,7 @@ public class AiTests
         listener.Stop();
         var booth = new SignedInBooth();
 
-        await booth.Controller.BeginFromStartScreenAsync();
+        await booth.Controller.BeginFromStartScreenAsync().WaitAsync(TimeSpan.FromMinutes(1));
 
         Assert.Equal(BoothPhase.Preview, booth.Controller.CurrentPhase.Phase);
         Assert.False(booth.Controller.IsAiSession);
@@ -61,7 +61,7 @@ public class AiTests
         AiProxyStub.FailJobs = true;
         try
         {
-            await booth.Controller.BeginFromStartScreenAsync();
+            await booth.Controller.BeginFromStartScreenAsync().WaitAsync(TimeSpan.FromMinutes(1));
         }
         finally
         {

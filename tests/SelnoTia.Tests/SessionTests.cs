@@ -39,7 +39,7 @@ public class SessionTests
             });
         };
 
-        await controller.BeginFromStartScreenAsync();
+        await controller.BeginFromStartScreenAsync().WaitAsync(TimeSpan.FromMinutes(1));
 
         Assert.Equal(BoothPhase.Preview, controller.CurrentPhase.Phase);
         Assert.Equal(3, reviews);
