@@ -73,7 +73,6 @@ public class AccountTests
         if (File.Exists(stamp)) File.Delete(stamp);
         try
         {
-            BoothMachineStamp.Touch();
             var account = await SignInAsync("demo@example.com");
             Assert.True(BoothMachineStamp.AllowsSession(account));
 

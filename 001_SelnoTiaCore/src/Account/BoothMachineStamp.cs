@@ -38,6 +38,8 @@ public static class BoothMachineStamp
         try
         {
             Touch();
+            // Read after Touch, so a stamp written just now is not dated after now.
+            now = DateTime.UtcNow;
             // An unreadable stamp, or one dated after now, ends the demo instead of extending it.
             return DateTime.TryParse(File.ReadAllText(FilePath), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var firstRun)
                    && firstRun <= now && now - firstRun < DemoLength;
