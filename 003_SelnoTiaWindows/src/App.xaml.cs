@@ -6,6 +6,9 @@ using SelnoTia.Cameras.DigiCamControl;
 using System.Threading;
 using System.Diagnostics;
 using SelnoTia.Core.Account;
+using SelnoTia.Core.AI;
+using SelnoTia.Core.Models;
+using SelnoTia.Core.Updates;
 
 namespace SelnoTia.Windows
 {
@@ -50,6 +53,18 @@ namespace SelnoTia.Windows
             try
             {
                 base.OnStartup(e);
+
+                // --servers URL: the account site, AI proxy and update site at one address, e.g. the
+                // stand-in server; without it the built-in addresses stay.
+                var servers = Array.IndexOf(e.Args, "--servers");
+                if (servers >= 0 && servers + 1 < e.Args.Length)
+                {
+                    var url = e.Args[servers + 1].TrimEnd('/');
+                    BoothAccountSettings.OfficialSite = url;
+                    FalProxyClient.BaseUrl = url;
+                    BoothUpdateClient.UpdateHost = url;
+                    Log("Serwery: " + url);
+                }
 
                 // A failure to stamp the machine is ignored so that it never blocks the main
                 // window from opening.

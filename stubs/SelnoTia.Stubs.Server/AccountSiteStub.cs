@@ -1,6 +1,8 @@
 // Stand-in for the booth's account site (BoothAccountSettings.OfficialSite): sign-in by e-mail and
 // password or Google, temporary passwords, account status, token spends and promo codes.
 // Every account is unpaid; only a test's own in-process MarkPaid call gives one a subscription.
+// A new account gets 10 welcome tokens at its first sign-in. No e-mail is sent: each temporary
+// password is written to the server's console, which stands in for the mailbox.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 
@@ -13,7 +15,11 @@ public static class AccountSiteStub
         public string Password = "";
         public int Tokens;
         public DateTime? PaidUntil;
+        public bool Welcomed;
     }
+
+    /// <summary>The free tokens a new account gets once, at its first sign-in.</summary>
+    public const int WelcomeTokens = 10;
 
     private sealed record LoginReq(string Email, string Password, string BoothId, bool BindBooth);
     private sealed record EmailReq(string Email);
@@ -42,7 +48,7 @@ public static class AccountSiteStub
 
         site.MapPost("/login", (LoginReq req) =>
             Accounts.TryGetValue(req.Email.Trim(), out var a) && a.Password.Length > 0 && a.Password == req.Password
-                ? Claim(req.Email.Trim(), req.BoothId, req.BindBooth) ?? Results.Json(Snapshot(req.Email.Trim(), DeviceTokens.Issue(req.Email.Trim())))
+                ? Claim(req.Email.Trim(), req.BoothId, req.BindBooth) ?? Results.Json(Snapshot(req.Email.Trim(), DeviceTokens.Issue(req.Email.Trim()), true))
                 : Error(401, "Nieprawidłowy e-mail lub hasło."));
 
         site.MapPost("/password", (EmailReq req) =>
@@ -55,6 +61,7 @@ public static class AccountSiteStub
 
             LastPassword = Convert.ToHexString(RandomNumberGenerator.GetBytes(5)).ToLowerInvariant();
             Accounts.GetOrAdd(email, _ => new()).Password = LastPassword;
+            Console.WriteLine($"Hasło tymczasowe dla {email}: {LastPassword}");
             return Results.Json(new { message = $"Hasło tymczasowe wysłaliśmy na {email}. Sprawdź skrzynkę." });
         });
 
@@ -70,7 +77,7 @@ public static class AccountSiteStub
         // A state the site has not seen yet is still waiting for the browser.
         site.MapGet("/google/poll", (string state) =>
             GoogleDone.TryRemove(state, out var done)
-                ? Claim(done.Email, done.Booth, true) ?? Results.Json(new { pending = false, account = Snapshot(done.Email, DeviceTokens.Issue(done.Email)) })
+                ? Claim(done.Email, done.Booth, true) ?? Results.Json(new { pending = false, account = Snapshot(done.Email, DeviceTokens.Issue(done.Email), true) })
                 : Results.Json(new { pending = true }));
 
         site.MapPost("/status", (BoothReq req, HttpRequest http) =>
@@ -122,11 +129,22 @@ public static class AccountSiteStub
         return null;
     }
 
-    private static object Snapshot(string email, string token)
+    private static object Snapshot(string email, string token, bool signIn = false)
     {
         var a = Accounts[email];
         var paid = a.PaidUntil > DateTime.UtcNow;
-        return new { deviceToken = token, email, tokens = a.Tokens, subscriptionActive = paid, subscriptionEndsAt = a.PaidUntil, planName = paid ? "Abonament" : "" };
+        var welcome = 0;
+        lock (a)
+        {
+            // Only the first sign-in reports the welcome tokens; they stay in the balance.
+            if (signIn && !a.Welcomed)
+            {
+                a.Welcomed = true;
+                a.Tokens += welcome = WelcomeTokens;
+            }
+
+            return new { deviceToken = token, email, tokens = a.Tokens, welcomeTokens = welcome, subscriptionActive = paid, subscriptionEndsAt = a.PaidUntil, planName = paid ? "Abonament" : "" };
+        }
     }
 
     private static IResult WithAccount(HttpRequest http, Func<string, SiteAccount, IResult> answer) =>

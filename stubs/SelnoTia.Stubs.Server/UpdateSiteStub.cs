@@ -1,5 +1,6 @@
 // Stand-in for the update site (BoothUpdateClient.UpdateHost): answers the update check with the
-// version on offer and serves its file; the offer is set in-process.
+// version on offer and serves its file; the offer is set in-process by the tests, or on the server's
+// command line: --update-version 1.4.2 --update-file PATH.
 using System.Security.Cryptography;
 
 namespace SelnoTia.Stubs.Server;
@@ -17,6 +18,13 @@ public static class UpdateSiteStub
 
     public static void Map(WebApplication app)
     {
+        if (app.Configuration["update-version"] is { } version && app.Configuration["update-file"] is { } path)
+        {
+            Version = version;
+            FileName = Path.GetFileName(path);
+            File = System.IO.File.ReadAllBytes(path);
+        }
+
         app.MapGet("/api/booth/update", (HttpRequest req) => Version is null
             ? Results.NotFound()
             : Results.Ok(new

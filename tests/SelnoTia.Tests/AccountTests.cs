@@ -96,9 +96,10 @@ public class AccountTests
     public async Task SpendsWhileTheSiteIsDownAreKeptAndSentLater()
     {
         var account = await SignInAsync("spend@example.com");
+        var start = account.Tokens;
         AccountSiteStub.AddPromo("START5", 5);
         Assert.Contains("5", await BoothAccountClient.RedeemPromoAsync(account, "START5"));
-        Assert.Equal(5, account.Tokens);
+        Assert.Equal(start + 5, account.Tokens);
 
         AccountSiteStub.Down = true;
         try
@@ -114,6 +115,6 @@ public class AccountTests
 
         await BoothAccountClient.FlushPendingSpendsAsync(account);
         Assert.Equal(0, account.PendingSpends);
-        Assert.Equal(3, account.Tokens);
+        Assert.Equal(start + 3, account.Tokens);
     }
 }
