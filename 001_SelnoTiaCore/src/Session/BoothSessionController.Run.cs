@@ -12,13 +12,7 @@ public sealed partial class BoothSessionController
         // A new epoch keeps edits of an earlier run from releasing this run's token slots.
         Interlocked.Increment(ref _aiEpoch);
         ResetAiShotReservations?.Invoke();
-        _acceptedShots.Clear();
-        _aiLabImages.Clear();
-        _aiRemoteUrls.Clear();
-        _aiArchiveShots.Clear();
-        _aiTasksByIndex.Clear();
-        _composed = null;
-        _pendingReviewShot = null;
+        ClearSessionShots();
         IsAiSession = isAi;
         // File names are reserved up front so each shot can be shared before the session is saved.
         _shareSlot = Operational.AutoSaveSessions || Operational.QrShareEnabled

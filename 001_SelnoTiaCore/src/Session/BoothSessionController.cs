@@ -667,19 +667,25 @@ public sealed partial class BoothSessionController
         // after the reset.
         _sessionCts?.Cancel();
         IsAiSession = false;
+        ClearSessionShots();
+        _shareSlot = null;
+        ReviewRejectReason = null;
+        // Listeners are told the review and composed images are gone.
+        ReviewImageChanged?.Invoke(null);
+        ComposedImageChanged?.Invoke(null);
+        SetPhase(BoothPhaseState.AttractState);
+    }
+
+    /// <summary>Forgets the last session's shots, AI edits and strip; a new run and the reset both start here.</summary>
+    private void ClearSessionShots()
+    {
         _acceptedShots.Clear();
         _aiLabImages.Clear();
         _aiRemoteUrls.Clear();
         _aiArchiveShots.Clear();
         _aiTasksByIndex.Clear();
         _composed = null;
-        _shareSlot = null;
         _pendingReviewShot = null;
-        ReviewRejectReason = null;
-        // Listeners are told the review and composed images are gone.
-        ReviewImageChanged?.Invoke(null);
-        ComposedImageChanged?.Invoke(null);
-        SetPhase(BoothPhaseState.AttractState);
     }
 
     private enum ReviewChoice { Accept, Retake, Cancelled }
