@@ -45,6 +45,7 @@ namespace SelnoTia.Windows
                         App.Log("dslrBooth działał w tle i został uśpiony. Program zostaje zainstalowany.");
                 }
                 catch { }
+                finally { process.Dispose(); }
             }
         }
     }

@@ -3,6 +3,7 @@
 // the uploaded photo. Keys exist only once a test issues one in-process (IssueKey); any other key
 // is refused with 401.
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text.Json;
 
 namespace SelnoTia.Stubs.Server;
@@ -31,7 +32,8 @@ public static class FalStub
     public static void Map(WebApplication app)
     {
         app.MapGet("/v1/account/billing", (HttpRequest request) => KeyOf(request) is { } key
-            ? Results.Json(new { credits = new { balance = BalanceByKey[key], currency = "USD" } })
+            // The balance goes out as a dot-decimal string, a shape FalQueueClient reads too.
+            ? Results.Json(new { credits = new { balance = BalanceByKey[key].ToString(CultureInfo.InvariantCulture), currency = "USD" } })
             : Refuse());
 
         app.MapGet("/v1/models", (HttpRequest request) => KeyOf(request) is null

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using SelnoTia.Audio;
@@ -83,10 +84,14 @@ public class AiTests
         var edited = await new FalQueueClient(key).RunImageEditAsync(photo, "Komiks", null);
         var (ok, _) = await FalQueueClient.PreflightForAISessionAsync(key);
         var wrong = await FalQueueClient.PreflightForAISessionAsync("fal_wrong");
+        // A booth on a Polish system still reads the dot-decimal balance.
+        CultureInfo.CurrentCulture = new CultureInfo("pl-PL");
+        var (polish, _) = await FalQueueClient.PreflightForAISessionAsync(FalStub.IssueKey(0.5));
 
         Assert.True(Chroma(edited.JpegBytes) < 3);
         Assert.True(Chroma(photo) > 10);
         Assert.True(ok);
+        Assert.True(polish);
         Assert.Equal((false, "Nieprawidłowy klucz API fal."), wrong);
     }
 

@@ -31,6 +31,12 @@ public class ArchiveTests
 
         Assert.All(first.ShareFiles, f => Assert.False(File.Exists(f)));
         Assert.Equal(2, Assert.Single(SessionPhotoArchive.ListToday(root)).Number);
+
+        // Gallery days run newest first by date, across the turn of a month.
+        Directory.CreateDirectory(Path.Combine(root, "300625"));
+        Directory.CreateDirectory(Path.Combine(root, "010725"));
+        Assert.Equal([SessionPhotoArchive.DayTagFor(DateTime.Now), "010725", "300625"],
+            SessionPhotoArchive.ListDays(root).Select(d => d.Tag));
     }
 
     [Fact]

@@ -60,6 +60,7 @@ public class PromptLibraryTests
     [InlineData("Портрет рыцаря", false)]
     [InlineData("Zdjęcie jak z filmu o narkotykach", false)]
     [InlineData("Osoba ku rw a w stroju", false)]
+    [InlineData("Portret z k0kainą", false)]
     public void PromptGuardLetsOnlyDecentPolishThrough(string prompt, bool allowed) =>
         Assert.Equal(allowed, BoothPromptGuard.IsAllowed(prompt));
 }

@@ -55,5 +55,18 @@ public class RenderingTests
             Near(colors[row], Jpegs.Pixel(strip, 0.25f, (2 * row + 1) / 6f));
             Near(colors[row], Jpegs.Pixel(strip, 0.75f, (2 * row + 1) / 6f));
         }
+
+        // A promo in the middle row is mirrored as the promo, not the shot above it.
+        template.GridCells = [TemplateGridCell.Photo(), TemplateGridCell.PromoCell(new TemplateCellPromo()), TemplateGridCell.Photo()];
+        strip = TemplateRenderer.ComposeStrip(template, colors.Select(c => Jpegs.Solid(c)).ToList());
+        Near(SKColors.White, Jpegs.Pixel(strip, 0.75f, 0.5f));
+        Near(SKColors.Lime, Jpegs.Pixel(strip, 0.75f, 5 / 6f));
+    }
+
+    [Fact]
+    public void LandscapeGuideFrameKeepsTheSlotRatioOnAWideScreen()
+    {
+        // A square slot on a 16:9 screen: full height, centred, as wide as it is tall.
+        Assert.Equal((420d, 0d, 1080d, 1080d), BoothImageProcessing.CountdownGuideFrame(1920, 1080, 1f, true));
     }
 }

@@ -114,14 +114,14 @@ public static class BoothAIPromptFormatting
         var replacements = new[]
         {
             ("Zmodyfikuj moje zdjęcie tak, abym wyglądał/a", "Zmodyfikuj to zdjęcie tak, aby wszystkie osoby na zdjęciu wyglądały"),
-            ("Zmodyfikuj moje zdjęcie tak, abym wyglądał", "Zmodyfikuj to zdjęcie tak, aby wszystkie osoby na zdjęciu wyglądały"),
             ("Zmodyfikuj moje zdjęcie tak, abym wyglądała", "Zmodyfikuj to zdjęcie tak, aby wszystkie osoby na zdjęciu wyglądały"),
+            ("Zmodyfikuj moje zdjęcie tak, abym wyglądał", "Zmodyfikuj to zdjęcie tak, aby wszystkie osoby na zdjęciu wyglądały"),
             ("Zmodyfikuj moje zdjęcie w stylu", "Zmodyfikuj to zdjęcie tak, aby wszystkie osoby na zdjęciu były w stylu"),
             ("Zmodyfikuj moje zdjęcie jako", "Zmodyfikuj to zdjęcie tak, aby wszystkie osoby na zdjęciu były jak"),
             ("Zmodyfikuj moje zdjęcie", "Zmodyfikuj to zdjęcie tak, aby wszystkie osoby na zdjęciu"),
             ("abym wyglądał/a", "aby wszystkie osoby wyglądały"),
-            ("abym wyglądał", "aby wszystkie osoby wyglądały"),
             ("abym wyglądała", "aby wszystkie osoby wyglądały"),
+            ("abym wyglądał", "aby wszystkie osoby wyglądały"),
             ("Zachowaj moją rozpoznawalną twarz.", ""),
             ("Zachowaj rozpoznawalną twarz.", ""),
             ("Zachowaj moją twarz.", ""),

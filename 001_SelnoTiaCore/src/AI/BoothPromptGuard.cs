@@ -168,7 +168,7 @@ public static class BoothPromptGuard
 
     /// <summary>
     /// Lowercases, maps Polish letters and leetspeak to ASCII, then drops every character outside
-    /// a–z. For example, "K0k4!n@" becomes "kakaina".
+    /// a–z. For example, "K0k4!n@" becomes "kokaina".
     /// </summary>
     private static string Fold(string word)
     {
@@ -185,7 +185,8 @@ public static class BoothPromptGuard
                 'ó' => 'o',
                 'ś' => 's',
                 'ź' or 'ż' => 'z',
-                '@' or '0' => 'a',
+                '@' => 'a',
+                '0' => 'o',
                 '1' or '!' => 'i',
                 '3' => 'e',
                 '4' => 'a',

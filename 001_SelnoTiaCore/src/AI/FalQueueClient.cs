@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -315,7 +316,7 @@ public sealed partial class FalQueueClient
             {
                 throw;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 Log($"cdn attempt {attempt + 1} {ex.GetType().Name}: {Trim(ex.Message)}");
                 // No wait after the third failure, since the data URI fallback follows directly.
@@ -572,7 +573,7 @@ public sealed partial class FalQueueClient
         double balance = bal.ValueKind switch
         {
             JsonValueKind.Number => bal.GetDouble(),
-            JsonValueKind.String => double.TryParse(bal.GetString(), out double d) ? d : 0,
+            JsonValueKind.String => double.TryParse(bal.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : 0,
             _ => 0
         };
         string currency = credits.TryGetProperty("currency", out JsonElement cur)

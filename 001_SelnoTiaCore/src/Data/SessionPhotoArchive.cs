@@ -237,10 +237,9 @@ public static class SessionPhotoArchive
             day.ThumbnailPath = sessions.OrderBy(session => session.Number)
                 .Select(session => session.ThumbnailPath).FirstOrDefault(path => path is not null);
         }
-        // Ordinal ordering on ddMMyy sorts by day of month first, not chronologically across
-        // months or years.
+        // Newest day first, by the date the ddMMyy tag stands for, across months and years.
         return byTag.Values.Where(day => day.SessionCount > 0 || Directory.Exists(day.FolderPath))
-            .OrderByDescending(day => day.Tag, StringComparer.Ordinal).ToList();
+            .OrderByDescending(day => DateTime.ParseExact(day.Tag, "ddMMyy", CultureInfo.InvariantCulture)).ToList();
     }
 
     public static IReadOnlyList<SessionInfo> ListToday(string configured) => ListSessions(configured, DayTagFor(DateTime.Now));

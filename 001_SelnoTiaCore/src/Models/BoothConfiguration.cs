@@ -21,7 +21,7 @@ public sealed class BoothConfiguration
     public BoothAccountSettings Account { get; set; } = new();
     public int SoundsVersion { get; set; }
     /// <summary>Znacznik migracji wariantu szablonu: fabrycznie poziom, nie jeden pionowy test.</summary>
-    public int TemplateDefaultVersion { get; set; } = 1;
+    public int TemplateDefaultVersion { get; set; }
 
     public void Normalize()
     {

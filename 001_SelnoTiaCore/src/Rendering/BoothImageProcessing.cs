@@ -114,10 +114,11 @@ public static class BoothImageProcessing
 
         if (landscapeCapture)
         {
-            var w = sw;
-            // In landscape the frame takes the full width, and its height is capped by the screen.
-            var h = Math.Min(sh, w / ratio);
-            return (0, (sh - h) / 2.0, w, h);
+            // In landscape the frame takes the full width; when that is too tall for the screen,
+            // the full height, with the width kept at the slot's ratio.
+            var h = Math.Min(sh, sw / ratio);
+            var w = h * ratio;
+            return ((sw - w) / 2.0, (sh - h) / 2.0, w, h);
         }
 
         var hPortrait = sh;

@@ -45,15 +45,15 @@ public static class TemplateRenderer
                 // Grid cells are reused from the last entry when there are fewer cells than rows.
                 // A false return means the shots ran out, so the remaining rows stay as
                 // background.
-                if (!DrawCell(canvas, template, template.GridCells[Math.Min(row, template.GridCells.Count - 1)], shotJpegs, ref shotIndex, leftDest))
+                var cell = template.GridCells[Math.Min(row, template.GridCells.Count - 1)];
+                if (!DrawCell(canvas, template, cell, shotJpegs, ref shotIndex, leftDest))
                 {
                     break;
                 }
 
-                // shotIndex - 1 is the shot DrawCell just placed. If the left cell was a promo, it
-                // points to the previous shot instead, or to -1 when there was none, and -1 is
-                // skipped.
-                DrawSameShotAgain(canvas, template, shotJpegs, shotIndex - 1, rightDest);
+                // shotIndex - 1 is the shot DrawCell just placed; a promo cell is drawn again
+                // instead.
+                DrawSameShotAgain(canvas, template, cell, shotJpegs, shotIndex - 1, rightDest);
             }
         }
         else if (g.PaperCut)
@@ -64,12 +64,13 @@ public static class TemplateRenderer
                 var topDest = Inset(new SKRect(x, g.PhotoY, x + g.CellW, g.PhotoY + g.CellH), (float)template.PaperCutStripInsetPx);
                 var bottomDest = Inset(new SKRect(x, g.PhotoY + g.CellH + g.CutGap, x + g.CellW, g.PhotoY + g.CellH + g.CutGap + g.CellH), (float)template.PaperCutStripInsetPx);
 
-                if (!DrawCell(canvas, template, template.GridCells[Math.Min(col, template.GridCells.Count - 1)], shotJpegs, ref shotIndex, topDest))
+                var cell = template.GridCells[Math.Min(col, template.GridCells.Count - 1)];
+                if (!DrawCell(canvas, template, cell, shotJpegs, ref shotIndex, topDest))
                 {
                     break;
                 }
 
-                DrawSameShotAgain(canvas, template, shotJpegs, shotIndex - 1, bottomDest);
+                DrawSameShotAgain(canvas, template, cell, shotJpegs, shotIndex - 1, bottomDest);
             }
         }
         else
@@ -198,10 +199,17 @@ public static class TemplateRenderer
     private static void DrawSameShotAgain(
         SKCanvas canvas,
         PhotoTemplate template,
+        TemplateGridCell cell,
         IReadOnlyList<byte[]> shotJpegs,
         int index,
         SKRect dest)
     {
+        // A promo cell took no shot, so its mirror is the same promo.
+        if (cell.Kind == TemplateGridCellKind.Promo && cell.Promo is not null)
+        {
+            DrawPromoCell(canvas, dest, cell.Promo, template);
+            return;
+        }
         if (index < 0 || index >= shotJpegs.Count)
         {
             return;
@@ -319,7 +327,7 @@ public static class TemplateRenderer
         {
             var parts = topLine.Split('\n', 2);
             topLine = parts[0].Trim();
-            bottomLine = parts.Length > 1 ? parts[1].Trim() : "";
+            bottomLine = parts.Length > 1 ? parts[1].Replace('\n', ' ').Trim() : "";
         }
 
         topLine = topLine.Replace('\n', ' ').Trim();

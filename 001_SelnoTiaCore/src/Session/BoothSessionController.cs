@@ -184,12 +184,14 @@ public sealed partial class BoothSessionController
             ResetToAttract();
     }
 
+    // The caller's token is linked in, not disposed with the call, so edits still running after
+    // an error stay cancellable through the session's own source.
     public Task StartClassicSessionAsync(CancellationToken ct = default) =>
-        RunSessionAsync(false, BeginRunToken());
+        RunSessionAsync(false, CancellationTokenSource.CreateLinkedTokenSource(BeginRunToken(), ct).Token);
 
     public async Task StartAiSessionAsync(CancellationToken ct = default)
     {
-        var runCt = BeginRunToken();
+        var runCt = CancellationTokenSource.CreateLinkedTokenSource(BeginRunToken(), ct).Token;
         // Without an AI token the session does not start and the guest goes back to choosing.
         if (HasAiToken is not null && !await HasAiToken(runCt).ConfigureAwait(false))
         {

@@ -25,10 +25,10 @@ public static class BoothConnectivity
         {
             using var resp = await Probe.GetAsync(url, ct).ConfigureAwait(false);
             // Only a success status counts as online; a timeout after 3 seconds or any exception
-            // counts as offline.
+            // counts as offline. The caller's own cancellation is passed on and not cached.
             _online = resp.IsSuccessStatusCode;
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
             _online = false;
         }

@@ -101,8 +101,9 @@ public static class BoothUpdateClient
             var hash = Convert.ToHexString(await SHA256.HashDataAsync(verify, ct).ConfigureAwait(false));
             if (!hash.Equals(offer.Sha256, StringComparison.OrdinalIgnoreCase))
             {
-                // The mismatching file is removed before throwing so a later run does not pick it
-                // up.
+                // The mismatching file is closed and removed before throwing so a later run does not
+                // pick it up.
+                await verify.DisposeAsync().ConfigureAwait(false);
                 TryDelete(path);
                 throw new InvalidOperationException("Pobrany plik się nie zgadza. Spróbuj jeszcze raz.");
             }

@@ -128,9 +128,9 @@ public class TouchButton : Button
         _raisedFromTouch = true;
         TouchKiosk.NoteTouchActivation(this);
         PlayTapFeedback();
-        // Raised directly because the promoted mouse events that would normally produce Click are
-        // blocked.
-        RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent, this));
+        // Called directly because the promoted mouse events that would normally produce Click are
+        // blocked; OnClick raises Click and runs a bound Command, and skips the sound played above.
+        OnClick();
         e.Handled = true;
     }
 }

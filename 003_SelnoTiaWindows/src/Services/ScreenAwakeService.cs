@@ -79,8 +79,10 @@ public static class ScreenAwakeService
         // On failure the reason buffer stays allocated and _request stays zero, so a later Enable
         // allocates a new one.
         _request = PowerCreateRequest(ref context);
-        if (_request == IntPtr.Zero)
+        // PowerCreateRequest reports failure as INVALID_HANDLE_VALUE.
+        if (_request == IntPtr.Zero || _request == new IntPtr(-1))
         {
+            _request = IntPtr.Zero;
             return;
         }
 

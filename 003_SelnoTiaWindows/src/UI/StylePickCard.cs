@@ -88,7 +88,8 @@ public sealed class StylePickCard : Border
         // scroll the list.
         PreviewTouchDown += (_, e) =>
         {
-            _origin = e.GetTouchPoint(this).Position;
+            // Absolute coordinates, since the card itself moves while the list scrolls.
+            _origin = e.GetTouchPoint(null).Position;
             // Starting offset is stored so each move scrolls relative to where the touch began,
             // not cumulatively.
             _offset = FindScroll()?.VerticalOffset ?? 0;
@@ -100,7 +101,7 @@ public sealed class StylePickCard : Border
         PreviewTouchMove += (_, e) =>
         {
             if (!_tracking) return;
-            var d = e.GetTouchPoint(this).Position.Y - _origin.Y;
+            var d = e.GetTouchPoint(null).Position.Y - _origin.Y;
             var scroll = FindScroll();
             // Drags of 56 pixels or less do not scroll, so a slightly unsteady tap does not move
             // the list.
@@ -112,7 +113,7 @@ public sealed class StylePickCard : Border
             if (!_tracking) return;
             _tracking = false;
             ReleaseTouchCapture(e.TouchDevice);
-            var p = e.GetTouchPoint(this).Position;
+            var p = e.GetTouchPoint(null).Position;
             var dx = p.X - _origin.X;
             var dy = p.Y - _origin.Y;
             // Pick only when the finger ended within 56 pixels of where it started; a drag of,

@@ -631,7 +631,8 @@ public static class TouchKiosk
     /// wewnętrzne scrolle pól tekstowych, haseł i list rozwijanych.
     private static ScrollViewer? FindPanningScroll(DependencyObject? node)
     {
-        for (; node != null; node = VisualTreeHelper.GetParent(node))
+        // Text content elements have no visual parent, so the walk goes on through the logical tree.
+        for (; node != null; node = node is Visual or Visual3D ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node))
         {
             if (node is ScrollViewer scroll &&
                 scroll.PanningMode != PanningMode.None &&
