@@ -122,7 +122,8 @@ public sealed class FalProxyClient
                 // Słaba sieć na dworze — poll jest idempotentny, próbujemy następnym razem, nie porzucamy wydruku.
                 onStatus?.Invoke("Słaby internet — czekamy…");
                 // A network failure or a poll that outlasts the client timeout does not consume any
-                // other budget; only the overall deadline ends the retries. The delay honours ct, so cancelling throws here.
+                // other budget; only the overall deadline ends the retries. The delay honours ct, so
+                // cancelling throws here.
                 await Task.Delay(TimeSpan.FromSeconds(1.5), ct).ConfigureAwait(false);
                 continue;
             }

@@ -204,17 +204,9 @@ public static class TemplateRenderer
         int index,
         SKRect dest)
     {
-        // A promo cell took no shot, so its mirror is the same promo.
-        if (cell.Kind == TemplateGridCellKind.Promo && cell.Promo is not null)
-        {
-            DrawPromoCell(canvas, dest, cell.Promo, template);
-            return;
-        }
-        if (index < 0 || index >= shotJpegs.Count)
-        {
-            return;
-        }
-        DrawPhoto(canvas, template, shotJpegs[index], dest);
+        // DrawCell repeats a promo cell as the promo, which took no shot, and a photo cell as the
+        // shot at index, the one just placed.
+        DrawCell(canvas, template, cell, shotJpegs, ref index, dest);
     }
 
     private static void DrawPhoto(SKCanvas canvas, PhotoTemplate template, byte[] jpeg, SKRect dest)

@@ -184,14 +184,12 @@ public sealed partial class BoothSessionController
             ResetToAttract();
     }
 
-    // The caller's token is linked in, not disposed with the call, so edits still running after
-    // an error stay cancellable through the session's own source.
     public Task StartClassicSessionAsync(CancellationToken ct = default) =>
-        RunSessionAsync(false, CancellationTokenSource.CreateLinkedTokenSource(BeginRunToken(), ct).Token);
+        RunSessionAsync(false, BeginRunToken(ct));
 
     public async Task StartAiSessionAsync(CancellationToken ct = default)
     {
-        var runCt = CancellationTokenSource.CreateLinkedTokenSource(BeginRunToken(), ct).Token;
+        var runCt = BeginRunToken(ct);
         // Without an AI token the session does not start and the guest goes back to choosing.
         if (HasAiToken is not null && !await HasAiToken(runCt).ConfigureAwait(false))
         {
@@ -230,7 +228,7 @@ public sealed partial class BoothSessionController
         await RunSessionAsync(true, runCt).ConfigureAwait(false);
     }
 
-    private CancellationToken BeginRunToken()
+    private CancellationToken BeginRunToken(CancellationToken ct)
     {
         // A cancelled or missing source is replaced, so a new run never inherits a cancelled
         // token; a live one is reused.
@@ -239,7 +237,9 @@ public sealed partial class BoothSessionController
             _sessionCts?.Dispose();
             _sessionCts = new CancellationTokenSource();
         }
-        return _sessionCts.Token;
+        // The caller's token is linked in, not disposed with the call, so edits still running
+        // after an error stay cancellable through the session's own source.
+        return CancellationTokenSource.CreateLinkedTokenSource(_sessionCts.Token, ct).Token;
     }
 
     public async Task RunSessionAsync(bool isAi, CancellationToken ct)

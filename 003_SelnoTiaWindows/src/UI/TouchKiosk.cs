@@ -631,8 +631,7 @@ public static class TouchKiosk
     /// wewnętrzne scrolle pól tekstowych, haseł i list rozwijanych.
     private static ScrollViewer? FindPanningScroll(DependencyObject? node)
     {
-        // Text content elements have no visual parent, so the walk goes on through the logical tree.
-        for (; node != null; node = node is Visual or Visual3D ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node))
+        for (; node != null; node = ParentOf(node))
         {
             if (node is ScrollViewer scroll &&
                 scroll.PanningMode != PanningMode.None &&
@@ -713,12 +712,13 @@ public static class TouchKiosk
         {
             if (node is T match)
                 return match;
-            // Non-visual nodes, such as text content elements, have no visual parent, so the walk
-            // goes on through the logical tree.
-            node = node is Visual or Visual3D
-                ? VisualTreeHelper.GetParent(node)
-                : LogicalTreeHelper.GetParent(node);
+            node = ParentOf(node);
         }
         return null;
     }
+
+    // Non-visual nodes, such as text content elements, have no visual parent, so the walk goes on
+    // through the logical tree.
+    private static DependencyObject? ParentOf(DependencyObject node) =>
+        node is Visual or Visual3D ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node);
 }
