@@ -40,11 +40,7 @@ public sealed class FalProxyClient
         {
             using var response = await SendAsync(deviceToken, HttpMethod.Get, "/v1/booth/preflight", null, ct)
                 .ConfigureAwait(false);
-            string message;
-            {
-                var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-                message = ReadMessage(body);
-            }
+            var message = ReadMessage(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
             return response.IsSuccessStatusCode
                 ? (true, message)
                 : (false, string.IsNullOrWhiteSpace(message) ? "Pośrednik AI nie odpowiada." : message);
@@ -78,10 +74,7 @@ public sealed class FalProxyClient
         using var started = await SendAsync(_token, HttpMethod.Post, "/v1/booth/submit", bodyJson, CancellationToken.None)
             .ConfigureAwait(false);
         string? jobId;
-        string startedJson;
-        {
-            startedJson = await started.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-        }
+        var startedJson = await started.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         if (!started.IsSuccessStatusCode)
         {
             var message = ReadMessage(startedJson);
@@ -104,7 +97,7 @@ public sealed class FalProxyClient
 
         // The 1200-second limit covers queueing and processing together. At roughly 1.2 seconds
         // per poll, that is close to a thousand status requests.
-        var deadline = DateTime.UtcNow.AddSeconds(1200);
+        var deadline = DateTime.UtcNow.AddSeconds(BoothFalEditModels.FalWaitBudgetSeconds);
         var status = "";
         while (DateTime.UtcNow < deadline)
         {

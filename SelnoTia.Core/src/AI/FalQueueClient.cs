@@ -130,7 +130,7 @@ public sealed partial class FalQueueClient
         if (!submitResp.IsSuccessStatusCode)
         {
             string detail = ParseErrorDetail(submitBody);
-            Log($"submit HTTP {(int)submitResp.StatusCode} {Trim(detail)}");
+            Log($"submit HTTP {(int)submitResp.StatusCode} {OneShortLine(detail)}");
             throw new InvalidOperationException(FriendlyFalError((int)submitResp.StatusCode, detail));
         }
         Log($"submit HTTP {(int)submitResp.StatusCode} bytes {submitBody.Length}");
@@ -208,7 +208,7 @@ public sealed partial class FalQueueClient
                 // Client errors such as 401 or 404 will not fix themselves, so they fail at once
                 // instead of burning the five-minute grace.
                 if (!IsTransientStatus(code))
-                    throw new InvalidOperationException($"Błąd fal (HTTP {code}): {Trim(ParseErrorDetail(body))}");
+                    throw new InvalidOperationException($"Błąd fal (HTTP {code}): {OneShortLine(ParseErrorDetail(body))}");
 
                 throw new TransientHttpException(code);
             }
@@ -221,7 +221,7 @@ public sealed partial class FalQueueClient
                 // attempt.
                 DateTime since = firstFailure ??= DateTime.UtcNow;
                 double waited = (DateTime.UtcNow - since).TotalSeconds;
-                Log($"transient {ex.GetType().Name}: {Trim(ex.Message)} (waited {waited:F0} s)");
+                Log($"transient {ex.GetType().Name}: {OneShortLine(ex.Message)} (waited {waited:F0} s)");
                 // With delays of 1, 2, 4, then 5 s per retry, the 300 s grace allows roughly 60
                 // failed attempts before giving up.
                 if (waited > TransientNetworkGraceSeconds)
@@ -241,7 +241,7 @@ public sealed partial class FalQueueClient
     {
         // The hard ceiling is separate from the network grace: a job may sit IN_QUEUE through a
         // long cold start while every status read succeeds.
-        DateTime deadline = DateTime.UtcNow.AddSeconds(1200); // hard ceiling ~20 min
+        DateTime deadline = DateTime.UtcNow.AddSeconds(BoothFalEditModels.FalWaitBudgetSeconds); // hard ceiling ~20 min
         DateTime started = DateTime.UtcNow;
         int delayMs = 800;
         while (DateTime.UtcNow < deadline)
@@ -269,7 +269,7 @@ public sealed partial class FalQueueClient
                     case "IN_QUEUE":
                         // After 120 s still queued the guest is told a cold start may take 15 to
                         // 20 minutes, so the booth does not look frozen.
-                        onStatus?.Invoke(secs >= 120
+                        onStatus?.Invoke(secs >= BoothFalEditModels.FalColdStartHintSeconds
                             ? $"Cold start fal… {secs} s — po przerwie nawet 15–20 min"
                             : $"W kolejce fal… {secs} s");
                         break;
@@ -318,7 +318,7 @@ public sealed partial class FalQueueClient
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {
-                Log($"cdn attempt {attempt + 1} {ex.GetType().Name}: {Trim(ex.Message)}");
+                Log($"cdn attempt {attempt + 1} {ex.GetType().Name}: {OneShortLine(ex.Message)}");
                 // No wait after the third failure, since the data URI fallback follows directly.
                 if (attempt < 2) await Task.Delay(600, ct).ConfigureAwait(false);
             }
@@ -415,7 +415,7 @@ public sealed partial class FalQueueClient
             catch (Exception ex)
             {
                 last = ex;
-                Log($"download fail {ex.GetType().Name}: {Trim(ex.Message)}");
+                Log($"download fail {ex.GetType().Name}: {OneShortLine(ex.Message)}");
             }
 
             // Reached after a non-image body or a failure; the 1.2 s pause gives a cold CDN time
@@ -600,7 +600,7 @@ public sealed partial class FalQueueClient
         if (resp.IsSuccessStatusCode)
             return null;
 
-        string detail = ParseErrorDetail(await resp.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false)) ?? "";
+        string detail = ParseErrorDetail(await resp.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false));
         // A rejected probe that is not a balance lock returns null, leaving the decision to the
         // key check.
         return IsBalanceLock(detail)
@@ -624,12 +624,12 @@ public sealed partial class FalQueueClient
         return $"Błąd fal (HTTP {status}){suffix}";
     }
 
-    private static string Trim(string? text)
+    private static string OneShortLine(string? text)
     {
         if (string.IsNullOrEmpty(text)) return "";
-        string one = text.Replace('\r', ' ').Replace('\n', ' ');
-        // Log lines are kept to one line of at most 180 characters.
-        return one.Length <= 180 ? one : one[..180];
+        string singleLine = text.Replace('\r', ' ').Replace('\n', ' ');
+        // Log lines and error details are kept to one line of at most 180 characters.
+        return singleLine.Length <= 180 ? singleLine : singleLine[..180];
     }
 
     private static async Task<bool> VerifyApiKeyAccessAsync(string apiKey, CancellationToken ct)

@@ -379,7 +379,7 @@ public static class SessionPhotoArchive
         var files = new List<string>();
         // The Files order is print, raw, ai. DeleteSession relies on this list for canonical
         // sessions.
-        if (!string.IsNullOrWhiteSpace(print)) files.Add(print!);
+        if (!string.IsNullOrWhiteSpace(print)) files.Add(print);
         files.AddRange(raw);
         files.AddRange(ai);
 
@@ -401,7 +401,7 @@ public static class SessionPhotoArchive
         // The composed.jpg and _raw flags are computed over the whole folder before the loop,
         // because they change how other files are classified.
         var names = jpgs.Select(Path.GetFileName).Where(n => !string.IsNullOrEmpty(n)).Cast<string>().ToList();
-        var bare = names.Any(n => n.Equals("composed.jpg", StringComparison.OrdinalIgnoreCase));
+        var hasComposedJpg = names.Any(n => n.Equals("composed.jpg", StringComparison.OrdinalIgnoreCase));
         var hasRaw = names.Any(n => n.Contains("_raw", StringComparison.OrdinalIgnoreCase));
 
         foreach (var file in jpgs.OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
@@ -412,7 +412,7 @@ public static class SessionPhotoArchive
             if (name.StartsWith("composed", StringComparison.OrdinalIgnoreCase) || name.Contains("_wydruk", StringComparison.OrdinalIgnoreCase))
             {
                 // gdy istnieje "composed.jpg", to on jest wydrukiem; inne warianty "composed*" są pomijane.
-                if (bare && !name.Equals("composed.jpg", StringComparison.OrdinalIgnoreCase)) continue;
+                if (hasComposedJpg && !name.Equals("composed.jpg", StringComparison.OrdinalIgnoreCase)) continue;
                 // If several print candidates exist, the first in case-insensitive name order
                 // wins.
                 print ??= file;
