@@ -33,16 +33,16 @@ public sealed class TemplateBranding
                 return FooterText.Replace('\n', ' ').Trim();
             }
 
-            var titleV = Title?.Trim() ?? "";
-            var subV = Subtitle?.Trim() ?? "";
+            var title = Title?.Trim() ?? "";
+            var subtitle = Subtitle?.Trim() ?? "";
             // Example: Title "Ola", Subtitle "2024" gives "Ola   2024" with three spaces; either
             // empty gives just the other.
-            if (titleV.Length == 0)
+            if (title.Length == 0)
             {
-                return subV;
+                return subtitle;
             }
 
-            return subV.Length == 0 ? titleV : $"{titleV}   {subV}";
+            return subtitle.Length == 0 ? title : $"{title}   {subtitle}";
         }
     }
 

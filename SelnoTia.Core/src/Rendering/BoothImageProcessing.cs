@@ -55,33 +55,33 @@ public static class BoothImageProcessing
         // The horizontal margin is a fraction of the width and the vertical margin a fraction of
         // the height, so a non-square render gets different margins in px. With width 1200, height
         // 3600 and Margin 0.05, the side margins are 60 and the top and bottom margins are 180.
-        var margin = rw * (float)layout.Margin;
+        var innerX = rw * (float)layout.Margin;
         var innerY = rh * (float)layout.Margin;
-        var innerW = MathF.Max(1f, rw - (margin * 2f));
+        var innerW = MathF.Max(1f, rw - (innerX * 2f));
         var innerH = MathF.Max(1f, rh - (innerY * 2f));
 
         // The branding band is 4.2% of the short side, with a minimum of 20 px, and is taken from
         // the bottom of the photo area. A short side of 1200 gives 50.4 px.
-        var branding = template.Branding.IsDrawn ? MathF.Max(20f, shortSide * 0.042f) : 0f;
-        var photoX = margin;
+        var brandingH = template.Branding.IsDrawn ? MathF.Max(20f, shortSide * 0.042f) : 0f;
+        var photoX = innerX;
         var photoY = innerY;
         var photoW = innerW;
-        var photoH = MathF.Max(1f, innerH - branding);
+        var photoH = MathF.Max(1f, innerH - brandingH);
         var gap = MathF.Min(innerW, photoH) * (float)layout.Spacing;
-        var cut = paperCut ? 5f : 0f;
+        var cutGap = paperCut ? PhotoTemplate.PaperCutGapPixels : 0f;
 
         float cellW, cellH;
         // Paper-cut vertical mode always gives two columns split by the 5 px cut, and
         // layout.Columns is ignored. Rows still use the spacing gap.
         if (paperCut && splitsVert)
         {
-            cellW = (innerW - cut) / 2f;
+            cellW = (innerW - cutGap) / 2f;
             cellH = (photoH - (gap * Math.Max(0, rows - 1))) / rows;
         }
         else if (paperCut)
         {
             cellW = (innerW - (gap * Math.Max(0, cols - 1))) / cols;
-            cellH = (photoH - cut) / 2f;
+            cellH = (photoH - cutGap) / 2f;
         }
         else
         {
@@ -91,9 +91,9 @@ public static class BoothImageProcessing
 
         return new StripGeometry
         {
-            InnerX = margin, InnerY = innerY, InnerW = innerW, InnerH = innerH,
-            PhotoX = photoX, PhotoY = photoY, PhotoW = photoW, PhotoH = photoH, BrandingH = branding,
-            CellW = cellW, CellH = cellH, Gap = gap, CutGap = cut, PaperCut = paperCut, SplitsVertically = splitsVert, Rows = rows, Cols = cols
+            InnerX = innerX, InnerY = innerY, InnerW = innerW, InnerH = innerH,
+            PhotoX = photoX, PhotoY = photoY, PhotoW = photoW, PhotoH = photoH, BrandingH = brandingH,
+            CellW = cellW, CellH = cellH, Gap = gap, CutGap = cutGap, PaperCut = paperCut, SplitsVertically = splitsVert, Rows = rows, Cols = cols
         };
     }
 
@@ -121,16 +121,14 @@ public static class BoothImageProcessing
             return ((sw - w) / 2.0, (sh - h) / 2.0, w, h);
         }
 
-        var hPortrait = sh;
-        var wPortrait = hPortrait * ratio;
+        var wPortrait = sh * ratio;
         // In portrait the frame takes the full height when it fits. Otherwise it falls back to the
         // full width, centred vertically.
         if (wPortrait <= sw)
-            return ((sw - wPortrait) / 2.0, 0, wPortrait, hPortrait);
+            return ((sw - wPortrait) / 2.0, 0, wPortrait, sh);
 
-        var wCap = sw;
-        var hCap = Math.Min(sh, wCap / ratio);
-        return (0, (sh - hCap) / 2.0, wCap, hCap);
+        var hCap = Math.Min(sh, sw / ratio);
+        return (0, (sh - hCap) / 2.0, sw, hCap);
     }
 
     public readonly record struct PixelRect(int X, int Y, int W, int H);
@@ -249,28 +247,14 @@ public static class BoothImageProcessing
             return jpeg;
 
         var crop = CenteredSourceRect(sw, sh, ar);
-        var left = crop.X;
-        var top = crop.Y;
-        var cw = crop.W;
-        var ch = crop.H;
 
-        using var surface = SKSurface.Create(new SKImageInfo(cw, ch, SKColorType.Bgra8888, SKAlphaType.Premul));
+        using var surface = SKSurface.Create(new SKImageInfo(crop.W, crop.H, SKColorType.Bgra8888, SKAlphaType.Premul));
         var c = surface.Canvas;
         c.Clear(SKColors.Transparent);
 
-        var rectSrc = new SKRect(left, top, left + cw, top + ch);
-        var rectDst = new SKRect(0, 0, cw, ch);
-        // The destination is the same size as the source rect, so cropScale is 1 and the bitmap
-        // fills the surface exactly.
-        var cropScale = MathF.Max(
-            rectDst.Width / rectSrc.Width,
-            rectDst.Height / rectSrc.Height);
-        var drawW = rectSrc.Width * cropScale;
-        var drawH = rectSrc.Height * cropScale;
-        var drawX = rectDst.MidX - drawW / 2f;
-        var drawY = rectDst.MidY - drawH / 2f;
-
-        c.DrawBitmap(src, rectSrc, new SKRect(drawX, drawY, drawX + drawW, drawY + drawH));
+        // The destination is the same size as the source rect, so the bitmap fills the surface
+        // exactly.
+        c.DrawBitmap(src, new SKRect(crop.X, crop.Y, crop.X + crop.W, crop.Y + crop.H), new SKRect(0, 0, crop.W, crop.H));
 
         using var snapshot = surface.Snapshot();
         // The crop is always re-encoded at quality 92. The later downscale may encode a second

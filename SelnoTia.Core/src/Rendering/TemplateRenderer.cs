@@ -238,9 +238,9 @@ public static class TemplateRenderer
 
         // The inset is capped so that at least about 2 px of the cell remains on each axis. For
         // example, a 10 px wide cell with inset 8 shrinks by 4 on each side.
-        var i = Math.Min(inset, Math.Max(0f, cell.Width / 2f - 1f));
-        var j = Math.Min(inset, Math.Max(0f, cell.Height / 2f - 1f));
-        return new SKRect(cell.Left + i, cell.Top + j, cell.Right - i, cell.Bottom - j);
+        var insetX = Math.Min(inset, Math.Max(0f, cell.Width / 2f - 1f));
+        var insetY = Math.Min(inset, Math.Max(0f, cell.Height / 2f - 1f));
+        return new SKRect(cell.Left + insetX, cell.Top + insetY, cell.Right - insetX, cell.Bottom - insetY);
     }
 
     private static void DrawPromoCell(SKCanvas canvas, SKRect dest, TemplateCellPromo promo, PhotoTemplate template)
@@ -458,16 +458,16 @@ public static class TemplateRenderer
         var right = photoArea.Right - Math.Max(14f, basis * 0.045f);
         var lineHeight = size * 1.2f;
         var bounds = new SKRect[lines.Count];
-        var maxLineH = 0f;
+        var maxDescent = 0f;
         for (var i = 0; i < lines.Count; i++)
         {
             fill.MeasureText(lines[i], ref bounds[i]);
-            maxLineH = Math.Max(maxLineH, bounds[i].Bottom);
+            maxDescent = Math.Max(maxDescent, bounds[i].Bottom);
         }
 
         // Lifting the group by the largest descent keeps descenders above the margin. Earlier
         // lines stack upward from the last line's baseline.
-        var groupBottom = photoArea.Bottom - Math.Max(14f, basis * 0.045f) - Math.Max(0, maxLineH);
+        var groupBottom = photoArea.Bottom - Math.Max(14f, basis * 0.045f) - Math.Max(0, maxDescent);
         canvas.Save();
         canvas.ClipRect(photoArea);
         for (var i = 0; i < lines.Count; i++)

@@ -136,8 +136,8 @@ public sealed partial class BoothSessionController
 
             // With both modes on and AI-only off, the guest chooses the mode, so nothing is shot
             // yet.
-            bool aiFirst = !AI.IsAIOnlyMode && SessionSettings.ClassicModeEnabled && SessionSettings.AiModeEnabled;
-            if (aiFirst)
+            bool guestChoosesMode = !AI.IsAIOnlyMode && SessionSettings.ClassicModeEnabled && SessionSettings.AiModeEnabled;
+            if (guestChoosesMode)
             {
                 SetPhase(new BoothPhaseState(BoothPhase.ChoosingMode));
                 return;
@@ -412,7 +412,7 @@ public sealed partial class BoothSessionController
                     var result = await task.ConfigureAwait(false);
                     if (result.JpegBytes is { Length: > 0 } bytes)
                     {
-                        aiJpeg = BoothImageProcessing.NormalizeFalResult(result.JpegBytes, Template);
+                        aiJpeg = BoothImageProcessing.NormalizeFalResult(bytes, Template);
                         remote = result.RemoteUrl;
                     }
                     else if (firstError is null)
@@ -507,7 +507,7 @@ public sealed partial class BoothSessionController
                 var result = await task.ConfigureAwait(false);
                 if (result.JpegBytes is not { Length: > 0 } bytes) continue;
 
-                var jpeg = BoothImageProcessing.NormalizeFalResult(result.JpegBytes, Template);
+                var jpeg = BoothImageProcessing.NormalizeFalResult(bytes, Template);
                 _acceptedShots.Add(jpeg);
                 _aiRemoteUrls.Add(result.RemoteUrl);
                 // The dictionary size is used as the total here, so file names follow the number
@@ -554,9 +554,9 @@ public sealed partial class BoothSessionController
             raw = await Camera.CapturePhotoAsync(ct).ConfigureAwait(false);
 
         // This camera kind already delivers the mirrored image, so it is not flipped again.
-        bool mirrored = Camera.Kind == CameraBackendKind.QuatadexWvimec
+        bool cameraMirrors = Camera.Kind == CameraBackendKind.QuatadexWvimec
             && Timing.MirrorSelfieLikePreview;
-        raw = TemplateRenderer.MirrorJpegIfNeeded(raw, Timing.MirrorSelfieLikePreview && !mirrored);
+        raw = TemplateRenderer.MirrorJpegIfNeeded(raw, Timing.MirrorSelfieLikePreview && !cameraMirrors);
         // force exact composition BEFORE review
         raw = BoothImageProcessing.NormalizeForReviewCapture(raw, Template);
         var quality = BoothCaptureQuality.AssessJpeg(raw, Operational.Quality);
@@ -631,11 +631,11 @@ public sealed partial class BoothSessionController
     private async Task PublishShareFileAsync(int index, int total, byte[] jpeg, bool ai, CancellationToken ct)
     {
         // Without a share reservation or with an empty image nothing is written.
-        if (_shareSlot is not { } dl || jpeg.Length == 0) return;
+        if (_shareSlot is not { } reservation || jpeg.Length == 0) return;
         try
         {
-            string name = SessionPhotoArchive.ShotFileName(dl, index, total, ai);
-            string url = await SessionPhotoArchive.WriteShareFileAsync(dl, name, jpeg, ct).ConfigureAwait(false);
+            string name = SessionPhotoArchive.ShotFileName(reservation, index, total, ai);
+            string url = await SessionPhotoArchive.WriteShareFileAsync(reservation, name, jpeg, ct).ConfigureAwait(false);
             ShareFileReady?.Invoke(url);
         }
         catch (OperationCanceledException)

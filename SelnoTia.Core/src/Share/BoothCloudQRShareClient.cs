@@ -52,8 +52,8 @@ public static class BoothCloudQRShareClient
             // A missing or empty feedUrl leaves the cache as it was and returns the current value,
             // which may be null.
             if (
-                doc.RootElement.TryGetProperty("feedUrl", out var fu)
-                && fu.GetString() is { Length: > 0 } url
+                doc.RootElement.TryGetProperty("feedUrl", out var feedUrlNode)
+                && feedUrlNode.GetString() is { Length: > 0 } url
             )
             {
                 LastFeedUrl = url;

@@ -1,3 +1,5 @@
+using SelnoTia.Core.Models;
+
 namespace SelnoTia.Core.Share;
 
 /// <summary>Cache of connectivity to the share worker (avoids repeated pings).</summary>
@@ -19,7 +21,7 @@ public static class BoothConnectivity
 
         var url =
             string.IsNullOrWhiteSpace(workerBaseUrl)
-                ? "https://booth-share.example/api/health"
+                ? BoothCloudShareSettings.DefaultWorkerBaseUrl + "/api/health"
                 : workerBaseUrl.TrimEnd('/') + "/api/health";
         try
         {

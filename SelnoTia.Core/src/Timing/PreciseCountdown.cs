@@ -115,10 +115,10 @@ public sealed class PreciseCountdown
         }
 
         // czekaj do ustalonego FlashAt
-        var remaining2 = flashAt - DateTimeOffset.UtcNow;
+        var remainingUntilFlash = flashAt - DateTimeOffset.UtcNow;
         // After the command, waits out the shutter lag so Completed is reported only at FlashAt.
-        if (remaining2 > TimeSpan.Zero &&
-            !await DelayUnlessCancelled(remaining2, cancellationToken).ConfigureAwait(false))
+        if (remainingUntilFlash > TimeSpan.Zero &&
+            !await DelayUnlessCancelled(remainingUntilFlash, cancellationToken).ConfigureAwait(false))
         {
             return new Result(false, flashAt, commandSentAt);
         }
