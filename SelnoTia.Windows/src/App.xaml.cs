@@ -56,10 +56,10 @@ namespace SelnoTia.Windows
 
                 // --servers URL: the account site, AI proxy and update site at one address, e.g. the
                 // stand-in server; without it the built-in addresses stay.
-                var servers = Array.IndexOf(e.Args, "--servers");
-                if (servers >= 0 && servers + 1 < e.Args.Length)
+                var serversArg = Array.IndexOf(e.Args, "--servers");
+                if (serversArg >= 0 && serversArg + 1 < e.Args.Length)
                 {
-                    var url = e.Args[servers + 1].TrimEnd('/');
+                    var url = e.Args[serversArg + 1].TrimEnd('/');
                     BoothAccountSettings.OfficialSite = url;
                     FalProxyClient.BaseUrl = url;
                     BoothUpdateClient.UpdateHost = url;

@@ -72,8 +72,8 @@ public partial class MainWindow : Window
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        SelnoTia.Windows.Controls.TouchKeyboard.Attach(this);
-        SelnoTia.Windows.Controls.TouchKeyboard.SetEnabled(
+        TouchKeyboard.Attach(this);
+        TouchKeyboard.SetEnabled(
             _configStore.Configuration.Operational.OnScreenKeyboard);
         TouchKiosk.PrepareElement(AttractPanel, focusable: false);
         WirePreviewToolbarButtons();
@@ -218,21 +218,21 @@ public partial class MainWindow : Window
         var backend = previous.Backend;
         var webcamIndex = previous.WebcamDeviceIndex;
         var digiCamUrl = previous.DigiCamControlBaseUrl;
-        var external = previous.ExternalFlash;
-        var waitSharp = previous.CaptureWithoutAutofocus;
+        var externalFlash = previous.ExternalFlash;
+        var withoutAutofocus = previous.CaptureWithoutAutofocus;
         var mirror = previous.MirrorPreview;
         var iso = previous.Iso;
 
         if (SettingsWindow.TryOpen(_configStore, this, _vm.Camera))
         {
-            SelnoTia.Core.Models.BoothCameraSettings current = _configStore.Configuration.Camera;
+            BoothCameraSettings current = _configStore.Configuration.Camera;
             // Any difference here forces a full camera rebuild; other settings changes only need a
             // UI refresh.
             bool cameraChanged = backend != current.Backend ||
                 webcamIndex != current.WebcamDeviceIndex ||
                 digiCamUrl != current.DigiCamControlBaseUrl ||
-                external != current.ExternalFlash ||
-                waitSharp != current.CaptureWithoutAutofocus ||
+                externalFlash != current.ExternalFlash ||
+                withoutAutofocus != current.CaptureWithoutAutofocus ||
                 mirror != current.MirrorPreview ||
                 iso != current.Iso;
 
@@ -709,11 +709,11 @@ public partial class MainWindow : Window
         HideSlotMasks();
 
         var template = _configStore.Configuration.Template;
-        var slot = BoothImageProcessing.TemplateSlotAspectRatio(template);
+        var slotAspect = BoothImageProcessing.TemplateSlotAspectRatio(template);
         var circle = template.CaptureSlotShape == TemplateCaptureShape.Circle;
         // Places the preview in the slot-shaped guide region so guests see the crop the template
         // will use.
-        var (x, y, width, height) = BoothImageProcessing.CountdownGuideFrame(ActualWidth, ActualHeight, slot, circle);
+        var (x, y, width, height) = BoothImageProcessing.CountdownGuideFrame(ActualWidth, ActualHeight, slotAspect, circle);
 
         PreviewImage.HorizontalAlignment = HorizontalAlignment.Left;
         PreviewImage.VerticalAlignment = VerticalAlignment.Top;
@@ -732,20 +732,20 @@ public partial class MainWindow : Window
             return;
         }
 
-        var slot = BoothImageProcessing.TemplateSlotAspectRatio(_configStore.Configuration.Template);
+        var slotAspect = BoothImageProcessing.TemplateSlotAspectRatio(_configStore.Configuration.Template);
 
-        var normalized = BoothImageProcessing.CenteredSourceRect(source.PixelWidth, source.PixelHeight, slot);
+        var crop = BoothImageProcessing.CenteredSourceRect(source.PixelWidth, source.PixelHeight, slotAspect);
 
         PreviewBrush.ImageSource = source;
         PreviewBrush.ViewboxUnits = BrushMappingMode.RelativeToBoundingBox;
         // The viewbox is the centred crop as fractions of the frame; width and height are kept at
         // least 0.01 so the brush never collapses.
         PreviewBrush.Viewbox = new Rect(
-            normalized.X / (double)source.PixelWidth,
-            normalized.Y / (double)source.PixelHeight,
-            Math.Max(.01, normalized.W / (double)source.PixelWidth),
-            Math.Max(.01, normalized.H / (double)source.PixelHeight));
-        PreviewBrush.Stretch = System.Windows.Media.Stretch.Fill;
+            crop.X / (double)source.PixelWidth,
+            crop.Y / (double)source.PixelHeight,
+            Math.Max(.01, crop.W / (double)source.PixelWidth),
+            Math.Max(.01, crop.H / (double)source.PixelHeight));
+        PreviewBrush.Stretch = Stretch.Fill;
         PreviewBrush.AlignmentX = AlignmentX.Center;
         PreviewBrush.AlignmentY = AlignmentY.Center;
 
@@ -826,7 +826,7 @@ public partial class MainWindow : Window
 
         // When the account no longer allows sessions, the idle screen shows the expired-demo
         // notice instead of the normal prompt.
-        if (_vm.Phase.Phase == BoothPhase.Idle && !SelnoTia.Core.Account.BoothMachineStamp.AllowsSession(_configStore.Configuration.Account))
+        if (_vm.Phase.Phase == BoothPhase.Idle && !BoothMachineStamp.AllowsSession(_configStore.Configuration.Account))
         {
             StartHint.Text = "DEMO SIĘ SKOŃCZYŁO";
             StartSubtitleText.Text =
@@ -1019,7 +1019,7 @@ public partial class MainWindow : Window
         UpdateNotice.Visibility = Visibility.Collapsed;
     }
 
-    private void UpdateClose_Click(object sender, RoutedEventArgs e)
+    private void UpdateInstall_Click(object sender, RoutedEventArgs e)
     {
         var installer = _updateDownloadedPath;
         if (!string.IsNullOrEmpty(installer) && System.IO.File.Exists(installer))
@@ -1402,8 +1402,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var printOptions = _configStore.Configuration.Operational.Print;
-        var printEnabled = printOptions.Enabled;
+        var printEnabled = _configStore.Configuration.Operational.Print.Enabled;
         // Order is print, download, next session; the print step is skipped when printing is off.
         if (_coach == CoachStep.None && printEnabled)
         {

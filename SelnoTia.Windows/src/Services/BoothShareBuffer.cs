@@ -228,8 +228,7 @@ public static class BoothShareBuffer
     {
         try
         {
-            var path = FilePath();
-            File.WriteAllText(path, JsonSerializer.Serialize(_jobs));
+            File.WriteAllText(FilePath(), JsonSerializer.Serialize(_jobs));
         }
         catch
         {

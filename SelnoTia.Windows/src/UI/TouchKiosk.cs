@@ -661,10 +661,10 @@ public static class TouchKiosk
             var point = e.GetTouchPoint(_plainTouchWindow).Position;
             double dx = point.X - _plainTouchStart.X;
             double dy = point.Y - _plainTouchStart.Y;
-            const double slopFn = 28.0;
+            const double buttonTapSlop = TapSlop * 2;
             // Button taps allow 28 px of drift, twice TapSlop. A move between 14 and 28 px that
             // did not become a scroll still clicks.
-            if (Math.Abs(dx) > slopFn || Math.Abs(dy) > slopFn) return;
+            if (Math.Abs(dx) > buttonTapSlop || Math.Abs(dy) > buttonTapSlop) return;
         }
 
         // Debounce oddziela nasz Click od zsyntezowanego kliknięcia myszy.
