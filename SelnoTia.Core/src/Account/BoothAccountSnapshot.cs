@@ -2,10 +2,10 @@ using System;
 
 namespace SelnoTia.Core.Account;
 
-/// <summary>Собранное состояние аккаунта.</summary>
+/// <summary>The account state gathered from the site.</summary>
 public sealed record BoothAccountSnapshot
 {
-    /// <summary>Ключ устройства.</summary>
+    /// <summary>Device key.</summary>
     public string DeviceToken { get; init; } = "";
     /// <summary>
     /// Init-only, so a changed balance needs a new snapshot, for example through a with expression.
@@ -18,14 +18,14 @@ public sealed record BoothAccountSnapshot
     /// </summary>
     public DateTime? SubscriptionEndsAt { get; init; }
     public string Email { get; init; } = "";
-    /// <summary>fal.ai-ключ.</summary>
+    /// <summary>fal.ai key.</summary>
     public string FalKey { get; init; } = "";
-    /// <summary>Лицензия подписки.</summary>
+    /// <summary>Subscription licence.</summary>
     public string License { get; init; } = "";
     /// <summary>
     /// Signature kept beside License; both default to empty rather than null.
     /// </summary>
     public string LicenseSig { get; init; } = "";
-    /// <summary>Welcome-запас токенов.</summary>
+    /// <summary>Welcome stock of tokens.</summary>
     public int WelcomeTokens { get; init; }
 }
