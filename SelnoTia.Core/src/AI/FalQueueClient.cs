@@ -10,7 +10,7 @@ namespace SelnoTia.Core.AI;
 /// Fal's queue image-edit API. JPEGs go up to fal's CDN, then the edit runs
 /// with the short CDN URL (data URI as fallback). Balance/locked are surfaced openly.
 /// </summary>
-public sealed partial class FalQueueClient
+public sealed class FalQueueClient
 {
     public const int TransientNetworkGraceSeconds = 300;
 
@@ -536,7 +536,7 @@ public sealed partial class FalQueueClient
         return System.Text.Encoding.UTF8.GetString(body);
     }
 
-    private sealed partial class TransientHttpException : Exception
+    private sealed class TransientHttpException : Exception
     {
         public TransientHttpException(int status) : base($"HTTP {status}") => Status = status;
 
